@@ -49,13 +49,15 @@ internal static class Prog {
 
     /// <summary>
     /// Tries each base in order, downloading all parts into one file, and returns at the first base
-    /// whose total size matches; otherwise it throws.
+    /// whose total size matches; otherwise it throws. SETUP_ESPELHOS, where set, lists the bases
+    /// separated by ';' in place of BASES.
     /// </summary>
     public static void Baixar(string destino, Avisa avisa) {
         // Sets the protocol for the whole process, not just these requests.
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
         Exception erro = null;
-        foreach (string b in BASES) {
+        string espelhos = Environment.GetEnvironmentVariable("SETUP_ESPELHOS");
+        foreach (string b in espelhos != null ? espelhos.Split(';') : BASES) {
             try {
                 long baixado = 0;
                 // FileMode.Create truncates, so each mirror starts from an empty file instead of
