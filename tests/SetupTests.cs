@@ -157,7 +157,7 @@ public class Testes {
     [Fact]
     public void Instalar_recusa_com_o_TrixLab_aberto() {
         string exe = Path.Combine(a.Raiz, "trixlab3d");
-        if (!File.Exists(exe)) File.Copy("/bin/sleep", exe);
+        File.Copy("/bin/sleep", exe);
         using (Process p = Process.Start(exe, "120")) {
             try {
                 Tela t = Abre(a.Stubs, a.Cheio);
