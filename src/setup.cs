@@ -250,7 +250,7 @@ internal class Tela : Form {
             // install folder as current directory and starts a detached cmd that waits two seconds
             // before deleting the folder, script included. It is written without a BOM so cmd
             // reads the first line correctly, with code page 65001 for non-ASCII paths.
-            File.WriteAllText(desin, "@echo off\r\nchcp 65001 >nul\r\ntaskkill /im trixlab3d.exe /f >nul 2>&1\r\ndel \"" + area + "\" >nul 2>&1\r\ndel \"" + menu + "\" >nul 2>&1\r\nreg delete \"HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\TrixLab3D\" /f >nul 2>&1\r\ncd /d \"%TEMP%\"\r\nstart \"\" /b cmd /c \"timeout /t 2 >nul & rmdir /s /q \"\"" + Prog.Pasta + "\"\"\"\r\n", new UTF8Encoding(false));
+            File.WriteAllText(desin, "@echo off\r\nchcp 65001 >nul\r\ntaskkill /im trixlab3d.exe /f >nul 2>&1\r\ndel \"" + area + "\" >nul 2>&1\r\ndel \"" + menu + "\" >nul 2>&1\r\nreg delete \"HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\TrixLab3D\" /f >nul 2>&1\r\ncd /d \"%TEMP%\"\r\nstart \"\" /b cmd /c \"timeout /t 2 >nul & rmdir /s /q \"" + Prog.Pasta + "\"\"\r\n", new UTF8Encoding(false));
             using (RegistryKey k = Registry.CurrentUser.CreateSubKey(Prog.CHAVE)) {
                 k.SetValue("DisplayName", Prog.NOME);
                 k.SetValue("DisplayVersion", Prog.VERSAO);
